@@ -158,6 +158,7 @@ namespace MiroZa
                 // UseShellExecute must be false for CreateNoWindow to take effect.
                 psi.UseShellExecute = false;
 
+                if (serverProcess != null) serverProcess.Dispose();
                 serverProcess = new Process();
                 serverProcess.StartInfo = psi;
                 serverProcess.EnableRaisingEvents = true;
@@ -166,6 +167,7 @@ namespace MiroZa
             }
             catch
             {
+                serverProcess = null;
                 statusMenuItem.Text = "Status: Gagal Mulai Server";
             }
         }
@@ -185,10 +187,10 @@ namespace MiroZa
             // Each tick blocks the UI thread for up to 800 ms when the server does not answer.
             bool alive = IsServerAlive();
             UpdateStatus(alive);
-            if (!alive)
+            if (!alive && (serverProcess == null || serverProcess.HasExited))
             {
-                // A dead server is restarted on every 3 s tick; StartServerProcess replaces
-                // serverProcess without disposing the old one.
+                // A server is started again only once its process has ended, so a slow start is
+                // waited for and not run twice.
                 StartServerProcess();
             }
         }

@@ -33,17 +33,10 @@ namespace MiroZa.Tests
             {
                 Field<System.Windows.Forms.Timer>("healthTimer").Stop();
                 Process server = Field<Process>("serverProcess");
-                try
+                if (server != null && !server.HasExited)
                 {
-                    if (server != null && !server.HasExited)
-                    {
-                        server.Kill();
-                        server.WaitForExit();
-                    }
-                }
-                catch (InvalidOperationException)
-                {
-                    // node could not be started, so there is no process to end
+                    server.Kill();
+                    server.WaitForExit();
                 }
             }
             File.Delete(log);
@@ -101,13 +94,33 @@ namespace MiroZa.Tests
         }
 
         [Fact]
+        public void HealthWatchWaitsForASlowStartAndStartsNoSecondServer()
+        {
+            string slowNode = Path.Combine(Path.GetTempPath(), "slow", "node");
+            Directory.CreateDirectory(Path.GetDirectoryName(slowNode));
+            File.WriteAllText(slowNode, "#!/bin/sh\nsleep 4\nPATH=${PATH#*:} exec node \"$@\"\n");
+            Process.Start("chmod", "+x " + slowNode).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(slowNode) + ":" + path);
+            try
+            {
+                Start();
+                Process first = Field<Process>("serverProcess");
+                Assert.True(Until(() => Status == RUNNING));
+                Assert.Same(first, Field<Process>("serverProcess"));
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
+        }
+
+        [Fact]
         public void RestartKillsTheOldServerAndStartsANewOne()
         {
             Start();
             Assert.True(Until(HealthAnswers));
             Process old = Field<Process>("serverProcess");
+            Process watch = Process.GetProcessById(old.Id);
             Click("Restart Server");
-            Assert.True(Until(() => old.HasExited));
+            Assert.True(Until(() => watch.HasExited));
             Assert.NotSame(old, Field<Process>("serverProcess"));
             Assert.True(Until(HealthAnswers));
         }
