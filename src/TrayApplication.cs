@@ -51,6 +51,9 @@ namespace MiroZa
             WindowState = FormWindowState.Minimized;
             FormBorderStyle = FormBorderStyle.None;
             Size = new Size(0, 0);
+            // The handle is made now, as the server's Exited event and the --open wait may call
+            // BeginInvoke before Application.Run shows the form.
+            CreateHandle();
 
             InitializeTray();
             StartServerProcess();
@@ -175,11 +178,15 @@ namespace MiroZa
         private void ServerProcess_Exited(object sender, EventArgs e)
         {
             // Exited is raised on a thread-pool thread, so the menu and tray text are changed on
-            // the UI thread.
-            this.BeginInvoke((MethodInvoker)delegate
+            // the UI thread. Once the form has closed on exit there is no status left to show.
+            try
             {
-                UpdateStatus(false);
-            });
+                this.BeginInvoke((MethodInvoker)delegate
+                {
+                    UpdateStatus(false);
+                });
+            }
+            catch (InvalidOperationException) { }
         }
 
         private void HealthTimer_Tick(object sender, EventArgs e)

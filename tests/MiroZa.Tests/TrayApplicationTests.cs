@@ -156,9 +156,12 @@ namespace MiroZa.Tests
                 try
                 {
                     Assert.True(Until(HealthAnswers));
-                    Start();
+                    // The studio answers before Application.Run would show the form.
+                    app = new TrayApplication(new[] { "--open" });
                     Assert.Null(Field<Process>("serverProcess"));
                     Assert.Equal(RUNNING, Status);
+                    Thread.Sleep(1000);
+                    Assert.True(Until(() => Logged.Contains(STUDIO_OPENED)));
                 }
                 finally
                 {
@@ -189,11 +192,11 @@ namespace MiroZa.Tests
             Assert.Equal("Status: Gagal Mulai Server", Status);
         }
 
-        // Constructs the program as Main does and creates its handle, as Application.Run would.
+        // Constructs the program as Main does and shows it, as Application.Run would.
         private void Start(params string[] args)
         {
             app = new TrayApplication(args);
-            Assert.NotEqual(IntPtr.Zero, app.Handle);
+            app.Show();
         }
 
         // Waits up to 10 s for the condition, pumping messages for the timer and BeginInvoke.
